@@ -455,7 +455,7 @@ internal class ToLanreniaExporter
         var isInterior = GetIsInteriorSurface(surface);
         var isWall = GetIsWallSurface(surface);
 
-        if (isInterior == null)
+        if (isInterior == null || isWall == null)
         {
             return null;
         }
