@@ -1,6 +1,7 @@
 using System.Xml;
 using System.Xml.Linq;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Analysis;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Mechanical;
 using MelviTro.Core.UseCases.ToLanreniaExporter;
@@ -57,8 +58,10 @@ public class ExporterTests
         var type = new WallType(document, "Zdivo 300", WallKind.Basic,
             new CompoundStructure((brick.Id, 250d.FromMillimeters()), (insulation.Id, 50d.FromMillimeters())));
         var wall = new Wall(document, type);
+        var analysisSurface = new EnergyAnalysisSurface(document, "Povrch", wall.Id);
         var path = Path.GetTempFileName();
-        File.WriteAllText(path, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "model.xml")).Replace("{wall}", wall.Id.ToString()));
+        File.WriteAllText(path, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "model.xml"))
+            .Replace("{wall}", wall.Id.ToString()).Replace("{surface}", analysisSurface.Id.ToString()));
         var exporter = new ToLanreniaExporter(document);
 
         exporter.Step("AddLanreniaExporterVersion", path);
@@ -71,10 +74,10 @@ public class ExporterTests
         XElement ById(string name, string id) => root.Elements(Ns + name).Single(e => e.Attribute("id")!.Value == id);
         Assert.Equal(typeof(ToLanreniaExporter).Assembly.GetName().Version!.ToString(), root.Attribute("lanreniaExporterVersion")?.Value);
 
-        // The wall's surface gets a Construction of its type's layers, thicknesses in metres; the surface
-        // whose element is not in the model is skipped.
+        // The wall's surface, and the one naming an analysis surface of the wall, get a Construction of the
+        // wall type's layers, thicknesses in metres; the surface whose element is not in the model is skipped.
         var construction = root.Elements(Ns + "Construction").Single();
-        Assert.Equal(construction.Attribute("id")!.Value, surfaces["wall"].Attribute("constructionIdRef")!.Value);
+        Assert.All(new[] { "wall", "viaAnalysis" }, id => Assert.Equal(construction.Attribute("id")!.Value, surfaces[id].Attribute("constructionIdRef")!.Value));
         Assert.Equal("old", surfaces["missing"].Attribute("constructionIdRef")!.Value);
         var thicknesses = construction.Elements(Ns + "LayerId")
             .Select(l => ById("Layer", l.Attribute("layerIdRef")!.Value).Element(Ns + "MaterialId")!.Attribute("materialIdRef")!.Value)
