@@ -71,7 +71,7 @@ public class WallType : HostObjAttributes
 
     public WallKind Kind { get; }
 
-    public double Width => Enumerable.Range(0, GetCompoundStructure()?.LayerCount ?? 0).Sum(i => GetCompoundStructure()!.GetLayerWidth(i));
+    public double Width => GetCompoundStructure() is { } structure ? Enumerable.Range(0, structure.LayerCount).Sum(structure.GetLayerWidth) : 0;
 }
 
 public class Wall : Element

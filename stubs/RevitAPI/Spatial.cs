@@ -64,9 +64,8 @@ namespace Autodesk.Revit.DB.Mechanical
 {
     public class Space : SpatialElement
     {
-        internal Space(Document document, Level level, Phase phase) : base(document, "", level)
+        internal Space(Document document, Level level) : base(document, "", level)
         {
-            AddParameter(BuiltInParameter.ROOM_PHASE, phase.Id);
             AddParameter(BuiltInParameter.ROOM_UPPER_LEVEL, level.Id);
             AddParameter(BuiltInParameter.ROOM_UPPER_OFFSET, 0.0);
         }
@@ -81,6 +80,6 @@ namespace Autodesk.Revit.Creation
 
         internal Document(DB.Document document) => _document = document;
 
-        public DB.Mechanical.Space NewSpace(DB.Level level, DB.Phase phase, DB.UV point) => new(_document, level, phase);
+        public DB.Mechanical.Space NewSpace(DB.Level level, DB.Phase phase, DB.UV point) => new(_document, level);
     }
 }
