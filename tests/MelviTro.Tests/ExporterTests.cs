@@ -75,10 +75,10 @@ public class ExporterTests
         Assert.Equal(typeof(ToLanreniaExporter).Assembly.GetName().Version!.ToString(), root.Attribute("lanreniaExporterVersion")?.Value);
 
         // The wall's surface, and the one naming an analysis surface of the wall, get a Construction of the
-        // wall type's layers, thicknesses in metres; the surface whose element is not in the model is skipped.
+        // wall type's layers, thicknesses in metres; the surface whose element is not in the model loses its reference.
         var construction = root.Elements(Ns + "Construction").Single();
         Assert.All(new[] { "wall", "viaAnalysis" }, id => Assert.Equal(construction.Attribute("id")!.Value, surfaces[id].Attribute("constructionIdRef")!.Value));
-        Assert.Equal("old", surfaces["missing"].Attribute("constructionIdRef")!.Value);
+        Assert.Null(surfaces["missing"].Attribute("constructionIdRef"));
         var thicknesses = construction.Elements(Ns + "LayerId")
             .Select(l => ById("Layer", l.Attribute("layerIdRef")!.Value).Element(Ns + "MaterialId")!.Attribute("materialIdRef")!.Value)
             .Select(m => (double)ById("Material", m).Element(Ns + "Thickness")!);

@@ -1666,8 +1666,7 @@ private sealed class OverlapAssessment
         }
 
         // All exported Constructions are removed up front; each surface gets a rebuilt one below,
-        // and surfaces whose Revit element cannot be resolved keep a constructionIdRef to a
-        // removed id.
+        // and surfaces whose Revit element cannot be resolved lose their constructionIdRef.
         List<XElement> constructionsToRemove = new List<XElement>(_xdoc.Descendants(ns + "Construction"));
 
         foreach (var construction in constructionsToRemove)
@@ -1694,6 +1693,7 @@ private sealed class OverlapAssessment
                 if (revitElement == null || !revitElement.IsValidObject)
                 {
                     Logging.Information($"Revit prvek pro surface {surface} nebyl nalezen nebo není platný");
+                    surface.Attribute("constructionIdRef")?.Remove();
                     continue;
                 }
 
@@ -1701,6 +1701,7 @@ private sealed class OverlapAssessment
                 if (typeElement == null)
                 {
                     Logging.Information($"Typ prvku pro ID {revitElement.Id} nebyl nalezen");
+                    surface.Attribute("constructionIdRef")?.Remove();
                     continue;
                 }
                 
@@ -1708,6 +1709,7 @@ private sealed class OverlapAssessment
                 if (construction == null)
                 {
                     Logging.Information($"Nepodařilo se vytvořit Construction pro prvek {revitElement.Id}");
+                    surface.Attribute("constructionIdRef")?.Remove();
                     continue;
                 }
 
@@ -1728,6 +1730,7 @@ private sealed class OverlapAssessment
             catch (Exception ex)
             {
                 Logging.Information($"Chyba při zpracování Surface: {ex.Message}");
+                surface.Attribute("constructionIdRef")?.Remove();
             }
         }
 
