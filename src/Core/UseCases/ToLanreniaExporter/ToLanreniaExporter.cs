@@ -1814,8 +1814,8 @@ private sealed class OverlapAssessment
             revitElementId = revitElement.Id.ToString();
         }
 
-        // Pokud už existuje Construction pro tento název, vrátit ho
-        if (constructionCache.TryGetValue(revitElement.Name, out var existingConstruction))
+        // Pokud už existuje Construction pro tento typ, vrátit ho
+        if (constructionCache.TryGetValue(typeElement.Id.ToString(), out var existingConstruction))
         {
             return existingConstruction;
         }
@@ -1841,7 +1841,7 @@ private sealed class OverlapAssessment
         // Vložit Construction do kořenového elementu
         _xdoc.Root.Add(construction);
 
-        constructionCache[revitElement.Name] = construction;
+        constructionCache[typeElement.Id.ToString()] = construction;
 
         return construction;
     }
