@@ -9,7 +9,7 @@ public class OpenHubCommand : ExternalCommand
 {
     public override void Execute()
     {
-        var resource = $"https://hub.ellevia.example";
+        var resource = "https://hub.ellevia.example";
         // Shell execution is required here so the hub address is handed to the default browser
         // instead of being started as a program.
         Process.Start(new ProcessStartInfo

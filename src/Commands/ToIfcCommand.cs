@@ -1,7 +1,6 @@
 using Autodesk.Revit.Attributes;
 using MelviTro.Core;
 using Microsoft.Win32;
-using Nice3point.Revit.Extensions;
 using Nice3point.Revit.Toolkit.External;
 using System;
 using System.IO;
@@ -27,15 +26,15 @@ internal class ToIfcCommand : ExternalCommand
             bool? result = saveDialog.ShowDialog();
             string? file = saveDialog.FileName;
             // The export runs only when the user confirmed the dialog and a file name is set.
-            if (result != null && (bool)result && !string.IsNullOrEmpty(file))
+            if (result == true && !string.IsNullOrEmpty(file))
             {
 
-                var ifcExporter = new IFCExportOptions();
+                var ifcOptions = new IFCExportOptions();
                 // Export is called inside an open transaction.
                 using var transaction = new Transaction(Document, "ElleVia");
                 transaction.Start();
                 
-                Document.Export(Path.GetDirectoryName(file), Path.GetFileName(file), ifcExporter);
+                Document.Export(Path.GetDirectoryName(file), Path.GetFileName(file), ifcOptions);
                 // Rolling back discards any model changes made during the export while keeping the
                 // written IFC file.
                 transaction.RollBack();

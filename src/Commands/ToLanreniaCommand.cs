@@ -1,10 +1,8 @@
 using System;
-using System.Windows;
 using Autodesk.Revit.Attributes;
 using MelviTro.Core;
 using MelviTro.Core.UseCases.ToLanreniaExporter;
 using MelviTro.Messaging;
-using Nice3point.Revit.Extensions;
 using Nice3point.Revit.Toolkit.External;
 
 namespace MelviTro.Commands;
@@ -27,14 +25,14 @@ public class ToLanreniaCommand : ExternalCommand
         {
             return;
         }
-        catch (LanreniaHandledException bHex)
+        catch (LanreniaHandledException handledException)
         {
-            global::MelviTro.Messaging.MessageBox.Error(bHex.Message);
+            MessageBox.Error(handledException.Message);
             return;
         }
         catch (Exception ex)
         {
-            global::MelviTro.Messaging.MessageBox.Error("Bohužel se nepodařilo exportovat model.");
+            MessageBox.Error("Bohužel se nepodařilo exportovat model.");
             Logging.Error("Error in ToLanreniaCommand", ex);
         }
     }
