@@ -598,7 +598,6 @@ internal class ToLanreniaExporter
     }
 
     private GeometryData CalculateGeometryFromPlanar(XElement planarGeometry, XElement rectangularGeometry, string surfaceType, XNamespace ns)
-
     {
         try
         {
@@ -804,28 +803,28 @@ internal class ToLanreniaExporter
     }
 
     private GeometryData CalculateFloorOrRoofDimensions(List<XYZ> coordinates)
-{
-    // A rectangle-like quad (opposite sides equal within 1 mm) gives long side as Width and short
-    // side as Height.
-    if (coordinates.Count == 4)
     {
-        var dist1 = coordinates[0].DistanceTo(coordinates[1]);
-        var dist2 = coordinates[1].DistanceTo(coordinates[2]);
-        var dist3 = coordinates[2].DistanceTo(coordinates[3]);
-        var dist4 = coordinates[3].DistanceTo(coordinates[0]);
-
-        if (Math.Abs(dist1 - dist3) < 0.001 && Math.Abs(dist2 - dist4) < 0.001)
+        // A rectangle-like quad (opposite sides equal within 1 mm) gives long side as Width and short
+        // side as Height.
+        if (coordinates.Count == 4)
         {
-            var len1 = Math.Max(dist1, dist2);
-            var len2 = Math.Min(dist1, dist2);
+            var dist1 = coordinates[0].DistanceTo(coordinates[1]);
+            var dist2 = coordinates[1].DistanceTo(coordinates[2]);
+            var dist3 = coordinates[2].DistanceTo(coordinates[3]);
+            var dist4 = coordinates[3].DistanceTo(coordinates[0]);
 
-            return new GeometryData { Width = len1, Height = len2, Area = 0 };
+            if (Math.Abs(dist1 - dist3) < 0.001 && Math.Abs(dist2 - dist4) < 0.001)
+            {
+                var len1 = Math.Max(dist1, dist2);
+                var len2 = Math.Min(dist1, dist2);
+
+                return new GeometryData { Width = len1, Height = len2, Area = 0 };
+            }
         }
-    }
-    var polygonArea = CalculatePolygonArea(coordinates);
-    // Non-rectangular floors and roofs are stored as Width 1 and Height equal to the area, so
-    // Width * Height still equals Area.
-    return new GeometryData { Width = 1, Height = polygonArea, Area = polygonArea };
+        var polygonArea = CalculatePolygonArea(coordinates);
+        // Non-rectangular floors and roofs are stored as Width 1 and Height equal to the area, so
+        // Width * Height still equals Area.
+        return new GeometryData { Width = 1, Height = polygonArea, Area = polygonArea };
     }
 
     private double CalculatePolygonArea(List<XYZ> coordinates)
@@ -1622,35 +1621,35 @@ internal class ToLanreniaExporter
 
     private static double DegreesToRadians(double degrees) => Math.PI / 180.0 * degrees;
 
-private sealed class SurfaceInfo
-{
-    public string? Id { get; set; }
-    public double Azimuth { get; set; }
-    public double Tilt { get; set; }
-    public XYZ? Centroid { get; set; }
-    public XYZ? Normal { get; set; }
-    public XElement? Element { get; set; }
-    public IReadOnlyList<XYZ>? Points { get; set; }
-    public double Area { get; set; }
-}
-
-private sealed class OverlapAssessment
-{
-    public OverlapAssessment(double firstArea, double secondArea, double intersectionArea, double firstCoverage, double secondCoverage)
+    private sealed class SurfaceInfo
     {
-        FirstArea = firstArea;
-        SecondArea = secondArea;
-        IntersectionArea = intersectionArea;
-        FirstCoverage = firstCoverage;
-        SecondCoverage = secondCoverage;
+        public string? Id { get; set; }
+        public double Azimuth { get; set; }
+        public double Tilt { get; set; }
+        public XYZ? Centroid { get; set; }
+        public XYZ? Normal { get; set; }
+        public XElement? Element { get; set; }
+        public IReadOnlyList<XYZ>? Points { get; set; }
+        public double Area { get; set; }
     }
 
-    public double FirstArea { get; }
-    public double SecondArea { get; }
-    public double IntersectionArea { get; }
-    public double FirstCoverage { get; }
-    public double SecondCoverage { get; }
-}
+    private sealed class OverlapAssessment
+    {
+        public OverlapAssessment(double firstArea, double secondArea, double intersectionArea, double firstCoverage, double secondCoverage)
+        {
+            FirstArea = firstArea;
+            SecondArea = secondArea;
+            IntersectionArea = intersectionArea;
+            FirstCoverage = firstCoverage;
+            SecondCoverage = secondCoverage;
+        }
+
+        public double FirstArea { get; }
+        public double SecondArea { get; }
+        public double IntersectionArea { get; }
+        public double FirstCoverage { get; }
+        public double SecondCoverage { get; }
+    }
 
 
     public void ReplaceConstructionMaterials(string filePath)
@@ -1875,7 +1874,7 @@ private sealed class OverlapAssessment
 
 
                 // Vytvořit Layer ID pouze s index
-                var layerId = $"{construction.Attribute("id").Value}_{i}"; ;
+                var layerId = $"{construction.Attribute("id").Value}_{i}";
                 
                 var layer = new XElement(ns + "Layer",
                     new XAttribute("id", layerId));
@@ -1898,7 +1897,8 @@ private sealed class OverlapAssessment
                     var materialName = material?.Name ?? $"Layer_{i}";
                     // Thickness is written in metres: the layer width is in mm, rounded to 5
                     // places, then divided by 1000, e.g. 150 mm gives 0.15.
-                    materialDataElement.Add(new XElement(ns + "Name", $"{materialName}_w{Math.Round(layerThickness, 0)}"));                    materialDataElement.Add(new XElement(ns + "Thickness", Math.Round(layerThickness, 5) / 1000.0));
+                    materialDataElement.Add(new XElement(ns + "Name", $"{materialName}_w{Math.Round(layerThickness, 0)}"));
+                    materialDataElement.Add(new XElement(ns + "Thickness", Math.Round(layerThickness, 5) / 1000.0));
                     
                     if (material != null)
                     {
