@@ -14,7 +14,6 @@ using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Reflection;
 using System.Xml;
 using System.Xml.Linq;
@@ -50,7 +49,7 @@ internal class ToLanreniaExporter
         XDocument document = XDocument.Load(filePath);
         // The root is looked up in the gbXML namespace; a file without it throws rather than being
         // saved unstamped.
-        var gbxmlElement = document.Element("{http://www.gbxml.org/schema}gbXML");
+        var gbxmlElement = document.Element(ns + "gbXML");
         if (gbxmlElement != null)
         {
             gbxmlElement.Add(new XAttribute("lanreniaExporterVersion", version));
@@ -74,9 +73,6 @@ internal class ToLanreniaExporter
             Logging.Information($"Soubor nebyl nalezen: {tempPath}");
             return;
         }
-
-        // Definice namespace pro gbXML
-        XNamespace ns = "http://www.gbxml.org/schema";
 
         // Najít hlavní strukturu
         var root = _xdoc.Root;
@@ -542,9 +538,6 @@ internal class ToLanreniaExporter
             return;
         }
 
-        // Definice namespace pro gbXML
-        XNamespace ns = "http://www.gbxml.org/schema";
-
         // Najít hlavní strukturu
         var campus = _xdoc.Root?.Element(ns + "Campus");
         var building = campus?.Element(ns + "Building");
@@ -699,13 +692,10 @@ internal class ToLanreniaExporter
     private GeometryData CalculateWallDimensions(List<XYZ> coordinates, XElement rectangularGeometry, XNamespace ns)
     {
 
-        // Vypočítat center (průměr všech souřadnic)
-        var centerX = coordinates.Average(p => p.X);
-        var centerY = coordinates.Average(p => p.Y);
         var minZ = coordinates.Min(p => p.Z);
 
         // Výška řezu 1 mm nad nejnižším bodem
-        var centerZ = new XYZ(centerX, centerY, minZ + 0.001).Z;
+        var centerZ = minZ + 0.001;
 
         // Najít všechny hrany, které jsou blízko centerZ
         var edgesAtCenter = new List<XYZ>();
@@ -790,9 +780,8 @@ internal class ToLanreniaExporter
             }
         }
 
-        var minZ2 = coordinates.Min(p => p.Z);
         var maxZ = coordinates.Max(p => p.Z);
-        var height = maxZ - minZ2;
+        var height = maxZ - minZ;
 
         return new GeometryData
         {
@@ -2304,7 +2293,7 @@ internal class ToLanreniaExporter
         var filepath = Path.GetFileNameWithoutExtension(filePath);
         // Only the file name with a .btwr extension is returned; the directory is dropped and left
         // to the dialog.
-        return Path.Combine(filepath + btwrExtension);
+        return filepath + btwrExtension;
     }
 
     // Zeptá se na cílovou cestu k vytvoření souboru
@@ -2330,11 +2319,6 @@ internal class ToLanreniaExporter
         {
             transaction.Start();
 
-            var spatialElements = new FilteredElementCollector(Document)
-                .OfClass(typeof(SpatialElement))
-                .OfCategory(BuiltInCategory.OST_MEPSpaces)
-                .ToList();
-
             var settings = Autodesk.Revit.DB.Analysis.EnergyDataSettings.GetFromDocument(Document);
             settings.ExportComplexity = gbXMLExportComplexity.Simple;
             settings.AnalysisType = AnalysisMode.ThirdPartyEnergy;
@@ -2347,7 +2331,7 @@ internal class ToLanreniaExporter
             var energyAnalysisDetailModelOptions = new EnergyAnalysisDetailModelOptions();
             energyAnalysisDetailModelOptions.EnergyModelType = EnergyModelType.BuildingElement;
             energyAnalysisDetailModelOptions.Tier = EnergyAnalysisDetailModelTier.FirstLevelBoundaries;
-            var model = Autodesk.Revit.DB.Analysis.EnergyAnalysisDetailModel.Create(Document, energyAnalysisDetailModelOptions);
+            Autodesk.Revit.DB.Analysis.EnergyAnalysisDetailModel.Create(Document, energyAnalysisDetailModelOptions);
 
             transaction.Commit();
         }
