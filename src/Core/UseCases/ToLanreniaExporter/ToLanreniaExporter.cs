@@ -658,10 +658,10 @@ internal class ToLanreniaExporter
                 var maxDim = Math.Max(Math.Max(dimX, dimY), dimZ);
                 // Middle dimension is the sum of the three minus min and max, e.g. 5, 2, 3 gives
                 // 3.
-                var minDim = dimX + dimY + dimZ - Math.Min(Math.Min(dimX, dimY), dimZ) - maxDim;
+                var middleDim = dimX + dimY + dimZ - Math.Min(Math.Min(dimX, dimY), dimZ) - maxDim;
                 
                 width = maxDim;
-                height = minDim;
+                height = middleDim;
             }
 
             return new GeometryData
@@ -749,9 +749,9 @@ internal class ToLanreniaExporter
             if (uniqueEdges.Count > 2)
             {
                 // Seřadit body podle úhlu kolem centra
-                var centerX2 = uniqueEdges.Average(p => p.X);
-                var centerY2 = uniqueEdges.Average(p => p.Y);
-                uniqueEdges = uniqueEdges.OrderBy(p => Math.Atan2(p.Y - centerY2, p.X - centerX2)).ToList();
+                var centerX = uniqueEdges.Average(p => p.X);
+                var centerY = uniqueEdges.Average(p => p.Y);
+                uniqueEdges = uniqueEdges.OrderBy(p => Math.Atan2(p.Y - centerY, p.X - centerX)).ToList();
             }
 
             // Sums consecutive segments without closing back to the first point, so two cut points
@@ -1531,11 +1531,11 @@ internal class ToLanreniaExporter
             return new XYZ(0, 0, 0);
         }
 
-        var sumX = points.Average(p => p.X);
-        var sumY = points.Average(p => p.Y);
-        var sumZ = points.Average(p => p.Z);
+        var averageX = points.Average(p => p.X);
+        var averageY = points.Average(p => p.Y);
+        var averageZ = points.Average(p => p.Z);
 
-        return new XYZ(sumX, sumY, sumZ);
+        return new XYZ(averageX, averageY, averageZ);
     }
 
     private double CalculatePolygonArea3D(IReadOnlyList<XYZ> points)
@@ -1972,12 +1972,12 @@ internal class ToLanreniaExporter
 
     private object GetDescription(Element typeElement)
     {
-        var typeNameParameter = typeElement.FindParameter(BuiltInParameter.ALL_MODEL_DESCRIPTION);
-        var typeName = "";
-        if (typeNameParameter != null)
-            typeName = typeNameParameter.AsValueString() ?? "";
-        if (!string.IsNullOrWhiteSpace(typeName))
-            return typeName;
+        var descriptionParameter = typeElement.FindParameter(BuiltInParameter.ALL_MODEL_DESCRIPTION);
+        var description = "";
+        if (descriptionParameter != null)
+            description = descriptionParameter.AsValueString() ?? "";
+        if (!string.IsNullOrWhiteSpace(description))
+            return description;
         return "";
     }
 
@@ -2203,9 +2203,9 @@ internal class ToLanreniaExporter
     }
     
     // Vrací, zda by se typ stěny neměl při exportu odstranit, jako heuristika se používá šířka < 50 mm a tepelný odpor
-    private bool GetIsRecommendedToPreserve(IGrouping<ElementId, Element> g)
+    private bool GetIsRecommendedToPreserve(IGrouping<ElementId, Element> wallsOfType)
     {
-        var wallType = (WallType)this.Document.GetElement(g.Key);
+        var wallType = (WallType)this.Document.GetElement(wallsOfType.Key);
         // Types under 50 mm are not recommended to preserve unless they are curtain walls.
         if (wallType.Width.ToMillimeters() < 50 && wallType.Kind != WallKind.Curtain)
         {
@@ -2214,7 +2214,7 @@ internal class ToLanreniaExporter
 
         // A type is not recommended to preserve when every instance has the WALL_KEY_REF_PARAM
         // flag set.
-        if (g.All(e => e.get_Parameter(BuiltInParameter.WALL_KEY_REF_PARAM).AsBool()))
+        if (wallsOfType.All(e => e.get_Parameter(BuiltInParameter.WALL_KEY_REF_PARAM).AsBool()))
         {
             return false;
         }
@@ -2253,20 +2253,20 @@ internal class ToLanreniaExporter
     // Provolí heuristiku jestli by se hodnota podlaží neměla předvybrat k exportu
     private bool GetIsPreselectedToExport(Level level)
     {
-        var inFilterParameter = level.get_Parameter(BuiltInParameter.LEVEL_IS_BUILDING_STORY);
-        if (inFilterParameter?.AsInteger() != 1)
+        var buildingStoryParameter = level.get_Parameter(BuiltInParameter.LEVEL_IS_BUILDING_STORY);
+        if (buildingStoryParameter?.AsInteger() != 1)
         {
             return false;
         }
 
-        var value = new FilteredElementCollector(Document)
+        var roomCount = new FilteredElementCollector(Document)
             .OfCategory(BuiltInCategory.OST_Rooms)
             .WhereElementIsNotElementType()
             .OfType<Room>()
             .Where(w => w.LevelId == level.Id)
             .ToList()
             .Count;
-        return value > 0;
+        return roomCount > 0;
     }
 
     // Zkusí detekovat aktivní fázi v Revitu
@@ -2290,10 +2290,10 @@ internal class ToLanreniaExporter
     private string ReplaceExtension(string filePath)
     {
         var btwrExtension = ".btwr";
-        var filepath = Path.GetFileNameWithoutExtension(filePath);
+        var fileName = Path.GetFileNameWithoutExtension(filePath);
         // Only the file name with a .btwr extension is returned; the directory is dropped and left
         // to the dialog.
-        return filepath + btwrExtension;
+        return fileName + btwrExtension;
     }
 
     // Zeptá se na cílovou cestu k vytvoření souboru
@@ -2403,7 +2403,7 @@ internal class ToLanreniaExporter
 
     private IList<Level> LetUserPickLevels()
     {
-        var wizard = new LevelPicker(new FilteredElementCollector(Document)
+        var levelPicker = new LevelPicker(new FilteredElementCollector(Document)
             .OfCategory(BuiltInCategory.OST_Levels)
             .WhereElementIsNotElementType()
             .OfType<Level>()
@@ -2417,16 +2417,16 @@ internal class ToLanreniaExporter
             })
             .ToList());
 
-        if (wizard.ShowDialog() == true)
+        if (levelPicker.ShowDialog() == true)
         {
-            return wizard.SelectedLevels.Select(s => Document.GetElement(s.Id) as Level).ToList();
+            return levelPicker.SelectedLevels.Select(s => Document.GetElement(s.Id) as Level).ToList();
         }
         
         throw new OperationCanceledException("Výběr podlaží byl zrušen.");
     }
     
     // Pokusí se najít místnost v daném bodě na daném podlaží a ve dané fázi
-    private Room? GetRoomOnPoint(Level level, UV uV, Phase phase)
+    private Room? GetRoomOnPoint(Level level, UV point, Phase phase)
     {
         return new FilteredElementCollector(Document)
             .OfCategory(BuiltInCategory.OST_Rooms)
@@ -2435,7 +2435,7 @@ internal class ToLanreniaExporter
             .Where(w => w.LevelId == level.Id)
             .Where(w => w.get_Parameter(BuiltInParameter.ROOM_PHASE).AsElementId() == phase.Id)
             .Where(w => w.Location is not null)
-            .FirstOrDefault(w => w.IsPointInRoom(new XYZ(uV.U, uV.V, level.Elevation)));
+            .FirstOrDefault(w => w.IsPointInRoom(new XYZ(point.U, point.V, level.Elevation)));
     }
 
     //Vrací další podlaží, pokud takové neexistuje, tak invalid id
