@@ -1731,7 +1731,7 @@ internal class ToLanreniaExporter
     public Element GetTypeElement(Element revitElement)
     {
         // Pokud jde o EnergyAnalysisSurface, použít OriginatingElementId
-        if (revitElement is Autodesk.Revit.DB.Analysis.EnergyAnalysisSurface energyAnalysisSurface)
+        if (revitElement is EnergyAnalysisSurface energyAnalysisSurface)
         {
             LinkElementId originatingElementId = energyAnalysisSurface.OriginatingElementId;
             revitElement = Document.GetElement(originatingElementId.HostElementId);
@@ -1770,7 +1770,7 @@ internal class ToLanreniaExporter
         var element = Document.GetElement(revitId);
 
         // Pokud jde o EnergyAnalysisSurface, použít OriginatingElementId
-        if (element is Autodesk.Revit.DB.Analysis.EnergyAnalysisSurface energyAnalysisSurface)
+        if (element is EnergyAnalysisSurface energyAnalysisSurface)
         {
             LinkElementId originatingElementId = energyAnalysisSurface.OriginatingElementId;
             element = Document.GetElement(originatingElementId.HostElementId);
@@ -1790,7 +1790,7 @@ internal class ToLanreniaExporter
         string revitElementId;
         
         // Pokud jde o EnergyAnalysisSurface, použít OriginatingElementId
-        if (revitElement is Autodesk.Revit.DB.Analysis.EnergyAnalysisSurface energyAnalysisSurface)
+        if (revitElement is EnergyAnalysisSurface energyAnalysisSurface)
         {
             // OriginatingElementId.ToString() becomes the Construction id, and each layer id is
             // built from it as "{id}_{index}".
@@ -1858,7 +1858,7 @@ internal class ToLanreniaExporter
 
                 // Získat informace o materiálu
                 var material = materialId != ElementId.InvalidElementId 
-                    ? document.GetElement(materialId) as Autodesk.Revit.DB.Material
+                    ? document.GetElement(materialId) as Material
                     : null;
 
 
@@ -2319,7 +2319,7 @@ internal class ToLanreniaExporter
         {
             transaction.Start();
 
-            var settings = Autodesk.Revit.DB.Analysis.EnergyDataSettings.GetFromDocument(Document);
+            var settings = EnergyDataSettings.GetFromDocument(Document);
             settings.ExportComplexity = gbXMLExportComplexity.Simple;
             settings.AnalysisType = AnalysisMode.ThirdPartyEnergy;
             settings.ExportCategory = new ElementId(BuiltInCategory.OST_MEPSpaces);
@@ -2331,7 +2331,7 @@ internal class ToLanreniaExporter
             var energyAnalysisDetailModelOptions = new EnergyAnalysisDetailModelOptions();
             energyAnalysisDetailModelOptions.EnergyModelType = EnergyModelType.BuildingElement;
             energyAnalysisDetailModelOptions.Tier = EnergyAnalysisDetailModelTier.FirstLevelBoundaries;
-            Autodesk.Revit.DB.Analysis.EnergyAnalysisDetailModel.Create(Document, energyAnalysisDetailModelOptions);
+            EnergyAnalysisDetailModel.Create(Document, energyAnalysisDetailModelOptions);
 
             transaction.Commit();
         }
@@ -2452,11 +2452,11 @@ internal class ToLanreniaExporter
     }
 
     //Pokouší se vrátit energetický model, pokud neexistuje tak vratí null
-    private Autodesk.Revit.DB.Analysis.EnergyAnalysisDetailModel GetEnergyModel()
+    private EnergyAnalysisDetailModel GetEnergyModel()
     {
         return new FilteredElementCollector(Document)
-            .OfClass(typeof(Autodesk.Revit.DB.Analysis.EnergyAnalysisDetailModel))
-            .OfType<Autodesk.Revit.DB.Analysis.EnergyAnalysisDetailModel>()
+            .OfClass(typeof(EnergyAnalysisDetailModel))
+            .OfType<EnergyAnalysisDetailModel>()
             .FirstOrDefault();
     }
 
