@@ -81,7 +81,7 @@ internal class ToLanreniaExporter
 
         if (building == null)
         {
-            Logging.Information($"gbXML soubor neobsahuje Building element");
+            Logging.Information("gbXML soubor neobsahuje Building element");
             return;
         }
 
@@ -544,7 +544,7 @@ internal class ToLanreniaExporter
 
         if (building == null)
         {
-            Logging.Information($"gbXML soubor neobsahuje Building element");
+            Logging.Information("gbXML soubor neobsahuje Building element");
             return;
         }
 
@@ -1668,7 +1668,7 @@ internal class ToLanreniaExporter
 
         if (building == null)
         {
-            Logging.Information($"gbXML soubor neobsahuje Building element");
+            Logging.Information("gbXML soubor neobsahuje Building element");
             return;
         }
 
